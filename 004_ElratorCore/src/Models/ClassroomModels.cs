@@ -24,7 +24,7 @@ public enum ClientPlatform { Windows, Android, Browser, Ios }
 public enum ClassSessionMode { FreeLateListening, Examination }
 public enum AudioRoutingMode { PrimaryListeningMc, AllCallMc, BrowserCaptive, FocusWhisper, Isolated }
 public enum HandRaiseType { None, Raised, ConfusedParadox, Warning }
-public enum AudioCodecMode { Pcm16Stereo, OpusMinimal }
+public enum AudioCodecMode { Pcm16Stereo, OpusMinimal, Opus = OpusMinimal, Pcm16 = Pcm16Stereo }
 
 /// <summary>
 /// Describes a session: it lasts 45 minutes by default, stamps its start at creation, requires
