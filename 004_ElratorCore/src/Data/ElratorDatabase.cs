@@ -970,7 +970,7 @@ FROM PronunciationResults " + where + " ORDER BY Id DESC LIMIT $lim;";
         }
     }
 
-    public List<string> GetScoreClassNames(string activeClassName)
+    public List<string> GetScoreClassNames(string activeClassName = null)
     {
         var set = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         if (!string.IsNullOrWhiteSpace(activeClassName)) set.Add(activeClassName.Trim());

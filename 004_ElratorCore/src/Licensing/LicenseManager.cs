@@ -412,7 +412,8 @@ public static class LicenseManager
         DateTime? nowUtcOverride = null,
         bool checkClockRollback = false,
         string? customAnchorDir = null,
-        bool useRegistryAnchor = true)
+        bool useRegistryAnchor = true,
+        bool allowExpired = false)
     {
         if (string.IsNullOrWhiteSpace(licenseKeyText))
         {
@@ -521,7 +522,7 @@ public static class LicenseManager
                     null);
             }
 
-            if (now > payload.ExpiresAtUtc.Value)
+            if (!allowExpired && now > payload.ExpiresAtUtc.Value)
             {
                 return new LicenseValidationResult(
                     false,
@@ -535,13 +536,15 @@ public static class LicenseManager
 
     /// <summary>
     /// Validates whichever installed key file ResolveExistingLicensePath finds, always with the
-    /// rollback check; read errors become a failed result instead of an exception.
+    /// rollback check; read errors become a failed result instead of an exception. allowExpired
+    /// skips only the expiry comparison, for a summary that shows an expired licence's details.
     /// </summary>
     public static LicenseValidationResult LoadAndValidateInstalledLicense(
         string? customLicenseFilePath = null,
         DateTime? nowUtcOverride = null,
         string? customAnchorDir = null,
-        bool useRegistryAnchor = true)
+        bool useRegistryAnchor = true,
+        bool allowExpired = false)
     {
         var path = ResolveExistingLicensePath(customLicenseFilePath);
         if (path == null)
@@ -557,7 +560,8 @@ public static class LicenseManager
                 nowUtcOverride: nowUtcOverride,
                 checkClockRollback: true,
                 customAnchorDir: customAnchorDir,
-                useRegistryAnchor: useRegistryAnchor);
+                useRegistryAnchor: useRegistryAnchor,
+                allowExpired: allowExpired);
         }
         catch (Exception ex)
         {
