@@ -88,11 +88,11 @@ public partial class App : Application
 
         // Mount crash reporter BEFORE login/license checks
         CrashReporter = new CrashReportManager(
-            appName: "Teacher",
+            role: "Teacher",
             appVersion: UiAppearanceManager.AppVersionRaw,
-            consentGranted: true,
-            storagePath: null,
-            endpointPath: null)
+            enableCloudUpload: true,
+            customLogsDir: null,
+            customEndpointUrl: null)
         {
             AutoUploadEnabled = db.GetSetting("AutoUploadCrashLogs", "1") != "0"
         };

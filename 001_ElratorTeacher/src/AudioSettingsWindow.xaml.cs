@@ -164,7 +164,7 @@ public partial class AudioSettingsWindow : Window
         // The slider value is rounded to a whole percent, so 62.6 becomes 63.
         var vol = (int)Math.Round(e.NewValue);
         TxtTeacherVolPct.Text = $"{vol}%";
-        _devices.SetRenderVolumePercent(vol, preferLoudspeaker: true, _engine.PreferredRenderDeviceId);
+        _devices.SetRenderVolumePercent(vol, forceUnmute: true, _engine.PreferredRenderDeviceId);
     }
 
     private void SldTeacherGain_ValueChanged(object sender, RoutedPropertyChangedEventArgs<double> e)
