@@ -41,7 +41,6 @@ public partial class MainWindow : Window
     /// <summary>The licensed seats, in seat order; LstSeats shows one row per entry.</summary>
     private readonly List<StudentSessionInfo> _seats;
     private readonly Dictionary<string, int> _seatByConnection = new();
-    private readonly AudioStatePayload _audioState = new();
     /// <summary>Null until the teacher first applies student audio settings.</summary>
     private StudentAudioControlPayload? _lastStudentAudio;
 
@@ -81,7 +80,6 @@ public partial class MainWindow : Window
 
         _engine = new LabAudioEngine(_devices, 0);
         LoadTeacherAudioPrefs();
-        _audioState.Codec = _engine.CodecMode;
         try
         {
             _engine.Start();
@@ -179,7 +177,6 @@ public partial class MainWindow : Window
             ClassName = _className,
             ActiveLanguage = UiAppearanceManager.CurrentLanguage,
             ClassRoster = _db.GetClassRoster(_className),
-            CurrentAudioState = _audioState,
             CurrentAudioControl = _lastStudentAudio,
             ActiveNetPlayer = _netPlayer?.LastActivePayload,
             ActiveQuickPoll = _quickPoll?.ActivePoll
@@ -260,12 +257,7 @@ public partial class MainWindow : Window
         new AudioSettingsWindow(_devices, _engine, SelectedSeatNumber, _lastStudentAudio ?? new StudentAudioControlPayload(),
             ApplyStudentAudio,
             SaveTeacherAudioPrefs,
-            () =>
-            {
-                SaveTeacherAudioPrefs();
-                _audioState.Codec = _engine.CodecMode;
-                Broadcast(_audioState);
-            })
+            SaveTeacherAudioPrefs)
         { Owner = this }.ShowDialog();
     }
 
@@ -295,10 +287,15 @@ public partial class MainWindow : Window
         Close();
     }
 
-    private void Window_Closed(object? sender, EventArgs e)
+    /// <summary>The hiding tool windows are closed for real before WPF closes the owned windows.</summary>
+    private void Window_Closing(object? sender, System.ComponentModel.CancelEventArgs e)
     {
         _netPlayer?.ForceCloseWindow();
         _quickPoll?.ForceCloseWindow();
+    }
+
+    private void Window_Closed(object? sender, EventArgs e)
+    {
         _server.Dispose();
         _mediaServer.Dispose();
         _engine.Dispose();
