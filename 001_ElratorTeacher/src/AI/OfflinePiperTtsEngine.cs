@@ -65,12 +65,13 @@ public sealed class OfflinePiperTtsEngine
                          ?? Path.GetFileNameWithoutExtension(f)));
     }
 
-    /// <summary>Fetches the program first when it is missing, then the model and its config.</summary>
+    /// <summary>Fetches the program first when it is missing, then the voice's config and model.</summary>
     public async Task DownloadVoiceAsync(PiperVoiceSpec spec, IProgress<double>? progress, CancellationToken ct = default)
     {
-        var steps = IsEngineInstalled ? 2.0 : 3.0;
+        var needsEngine = !IsEngineInstalled;
+        var steps = needsEngine ? 3.0 : 2.0;
         var step = 0;
-        if (!IsEngineInstalled)
+        if (needsEngine)
         {
             var zipPath = Path.Combine(RootFolder, "piper_engine.zip");
             await ModelDownload.DownloadAsync(_engineUrl, zipPath, progress, 0, 1 / steps, null, ct);
