@@ -106,6 +106,8 @@ public class OfflineQuizEngineTests
         using var llm = new LocalLlmStub(TempDir.FreePort());
         llm.Start();
         var engine = new OfflineQuizGeneratorEngine { LocalLlmUrl = llm.BaseUrl };
+        // The engine's probe allows 1.5 s; a first request on a cold test host can take longer.
+        using (var warmUp = new HttpClient()) await warmUp.GetStringAsync(llm.BaseUrl + "api/tags");
 
         var probe = await engine.TestLocalLlmAsync();
         Assert.True(probe.Connected, probe.Message);

@@ -38,12 +38,15 @@ public class VoiceStreamTests
         var levels = new List<float>();
         var stream = new LabAudioEngine.RemoteVoiceStream(7, false, () => false, (_, level, _) => levels.Add(level));
 
-        for (uint seq = 0; seq < 12; seq++)
+        // Encoded first, so no pause between arrivals reaches the stream's 500 ms resync gap.
+        var packets = Enumerable.Range(0, 12).Select(i =>
         {
             var packet = new byte[12 + 256];
-            int len = encoder.Encode(Tone((int)seq), Frame, packet.AsSpan(12), 256);
-            if (seq != 5) stream.EnqueuePacket(seq, AudioCodecMode.Opus, packet, 12, len);
-        }
+            int len = encoder.Encode(Tone(i), Frame, packet.AsSpan(12), 256);
+            return (packet, len);
+        }).ToList();
+        for (int seq = 0; seq < 12; seq++)
+            if (seq != 5) stream.EnqueuePacket((uint)seq, AudioCodecMode.Opus, packets[seq].packet, 12, packets[seq].len);
 
         var frames = ReadFrames(stream, 11);
 
