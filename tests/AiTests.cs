@@ -98,6 +98,9 @@ public class AiGatewayTests : IDisposable
     }
 }
 
+/// <summary>Runs alone, after the parallel tests, since the engine's probe has sub-second timeouts.</summary>
+[CollectionDefinition(nameof(OfflineQuizEngineTests), DisableParallelization = true)]
+[Collection(nameof(OfflineQuizEngineTests))]
 public class OfflineQuizEngineTests
 {
     [Fact]
@@ -106,7 +109,9 @@ public class OfflineQuizEngineTests
         using var llm = new LocalLlmStub(TempDir.FreePort());
         llm.Start();
         var engine = new OfflineQuizGeneratorEngine { LocalLlmUrl = llm.BaseUrl };
-        // The engine's probe allows 1.5 s; a first request on a cold test host can take longer.
+        // The engine's probe allows 350 ms to connect and 1.5 s to answer; a first connection on
+        // a cold test host can take longer.
+        using (var tcp = new System.Net.Sockets.TcpClient()) await tcp.ConnectAsync("127.0.0.1", llm.Port);
         using (var warmUp = new HttpClient()) await warmUp.GetStringAsync(llm.BaseUrl + "api/tags");
 
         var probe = await engine.TestLocalLlmAsync();
