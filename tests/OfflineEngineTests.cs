@@ -115,6 +115,10 @@ public class OfflineEngineTests : IDisposable
 
         File.WriteAllText(_dir.File("my-voice.onnx.json"), "{}");
         piper.ImportVoiceModel(_dir.File("my-voice.onnx"));
+        Assert.Equal("", piper.GetInstalledVoicesSummary());
+
+        Directory.CreateDirectory(Path.GetDirectoryName(piper.EngineExePath)!);
+        File.WriteAllText(piper.EngineExePath, "MZ");
         Assert.Equal("my-voice", piper.GetInstalledVoicesSummary());
     }
 }

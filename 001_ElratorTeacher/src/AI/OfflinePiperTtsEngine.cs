@@ -54,10 +54,10 @@ public sealed class OfflinePiperTtsEngine
 
     public bool IsVoiceInstalled(PiperVoiceSpec spec) => IsVoicePairPresent(Path.Combine(VoicesFolder, spec.FileName));
 
-    /// <summary>Labels of the installed voices (file names for imported ones), comma-separated; empty when none.</summary>
+    /// <summary>Labels of the installed voices (file names for imported ones), comma-separated; empty when none, or while the program is missing.</summary>
     public string GetInstalledVoicesSummary()
     {
-        if (!Directory.Exists(VoicesFolder)) return "";
+        if (!IsEngineInstalled || !Directory.Exists(VoicesFolder)) return "";
         return string.Join(", ", Directory.GetFiles(VoicesFolder, "*.onnx")
             .Where(IsVoicePairPresent)
             .OrderBy(f => f, StringComparer.OrdinalIgnoreCase)
