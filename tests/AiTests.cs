@@ -139,6 +139,10 @@ public class OfflineQuizEngineTests
         Assert.Equal(15, result.Package!.Questions.Count);
         Assert.Equal(15, result.Package.Questions.Select(q => q.QuestionText).Distinct(StringComparer.OrdinalIgnoreCase).Count());
         Assert.All(result.Package.Questions, q => Assert.Contains(q.CorrectOption, new[] { "A", "B", "C", "D" }));
+
+        // A blank topic is "Daily Conversation", which takes the daily bank.
+        var daily = await engine.GenerateAsync("", "en", "Beginner", 8);
+        Assert.Contains(daily.Package!.Questions, q => q.QuestionText.StartsWith("How does Nadia"));
     }
 }
 

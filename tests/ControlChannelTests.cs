@@ -16,11 +16,12 @@ public class ControlChannelTests
 
         using var client = new StudentControlClient { ManualServerIp = "127.0.0.1", ServerPort = port };
         var atClient = new TaskCompletionSource<ProtocolEnvelope>(TaskCreationOptions.RunContinuationsAsynchronously);
-        var connected = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
+        var connected = new TaskCompletionSource<DiscoveryBeacon>(TaskCreationOptions.RunContinuationsAsynchronously);
         client.EnvelopeReceived += env => atClient.TrySetResult(env);
-        client.Connected += _ => connected.TrySetResult();
+        client.Connected += b => connected.TrySetResult(b);
         client.Start();
-        await connected.Task.WaitAsync(TimeSpan.FromSeconds(10));
+        var beacon = await connected.Task.WaitAsync(TimeSpan.FromSeconds(10));
+        Assert.Equal(("127.0.0.1", port), (beacon?.TeacherIp, beacon?.ControlPort));
 
         client.Send(ProtocolEnvelope.Create(nameof(StudentHelloPayload), new StudentHelloPayload { PreferredSeatNumber = 7, StudentName = "Ayu" }));
         var (_, hello) = await atServer.Task.WaitAsync(TimeSpan.FromSeconds(10));

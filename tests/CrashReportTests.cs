@@ -85,7 +85,9 @@ public class CrashReportTests : IDisposable
             Assert.Equal((0, 1), await student.FlushCloudUploadsNowAsync());
         }
 
-        // A restart reloads the pending report into the LAN queue; draining empties it for good.
+        // A restart reloads the pending report into the LAN queue, past an unreadable one;
+        // draining empties it for good.
+        File.WriteAllText(Path.Combine(studentDir, "pending", "report_00000000_000000_000_broken00.json"), "{");
         using (var student = new CrashReportManager("Student", "5.0.2", false, studentDir))
         {
             forwarded = Assert.Single(student.DrainPendingLanReports());

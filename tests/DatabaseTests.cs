@@ -12,6 +12,19 @@ public class DatabaseTests : IDisposable
 
     public void Dispose() => _dir.Dispose();
 
+    private object? UserHash(string user, string? newHash = null)
+    {
+        using var conn = new Microsoft.Data.Sqlite.SqliteConnection($"Data Source={_db.DatabasePath}");
+        conn.Open();
+        using var cmd = conn.CreateCommand();
+        cmd.CommandText = newHash == null
+            ? "SELECT PasswordHash FROM Users WHERE Username = $u;"
+            : "UPDATE Users SET PasswordHash = $h WHERE Username = $u;";
+        cmd.Parameters.AddWithValue("$u", user);
+        cmd.Parameters.AddWithValue("$h", newHash ?? "");
+        return cmd.ExecuteScalar();
+    }
+
     [Fact]
     public void SeededAdminLogsInAndWrongPasswordDoesNot()
     {
@@ -37,6 +50,12 @@ public class DatabaseTests : IDisposable
         var login = _db.ValidateLoginFull("SARI", "pass1");
         Assert.True(login.Success);
         Assert.Equal(("sari", "Teacher", "Bahasa Arab"), (login.Account.Username, login.Account.Role, login.Account.DefaultSubject));
+
+        // The same password is stored salted per account; a hash in the older form still logs in.
+        _db.CreateOrUpdateUser("rina", "pass1", "Bu Rina");
+        Assert.NotEqual(UserHash("sari"), UserHash("rina"));
+        UserHash("rina", Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(System.Text.Encoding.UTF8.GetBytes("ELRATOR_SALT_V5:pass1"))));
+        Assert.True(_db.ValidateLoginFull("rina", "pass1").Success);
 
         // A blank password on an existing account keeps the old one.
         Assert.True(_db.CreateOrUpdateUserChecked("sari", "", "Ibu Sari").ok);

@@ -15,6 +15,7 @@ using System.Net.Http;
 using System.Net.Sockets;
 using System.Text;
 using System.Text.Json;
+using System.Text.RegularExpressions;
 using System.Threading;
 using System.Threading.Tasks;
 using Elrator.Core.Models;
@@ -156,7 +157,7 @@ public sealed class OfflineQuizGeneratorEngine
     /// <summary>
     /// Returns the local model's quiz only when it produced at least one valid question; every
     /// other outcome, including a server that is down, falls back to the built-in bank, so callers
-    /// always get a package unless the built-in path itself throws.
+    /// always get a package unless they cancel or the built-in path itself throws.
     /// </summary>
     public async Task<OfflineQuizGenResult> GenerateAsync(
         string topic,
@@ -191,8 +192,9 @@ public sealed class OfflineQuizGeneratorEngine
                 return result;
         }
 
-        // Passes the already normalized values; the built-in generator normalizes them again,
-        // which leaves them unchanged.
+        // A cancelled call ends here instead of falling back. Passes the already normalized
+        // values; the built-in generator normalizes them again, which leaves them unchanged.
+        ct.ThrowIfCancellationRequested();
         return GenerateBuiltInCurriculumQuiz(cleanTopic, lang, lvl, targetCount);
     }
 
@@ -595,13 +597,15 @@ public sealed class OfflineQuizGeneratorEngine
 
     /// <summary>
     /// Requires a non-empty list; a preferred name present in the list wins, matched without regard
-    /// to case and returned with its original spelling.
+    /// to case and returned as the list spells it.
     /// </summary>
     private static string PickBestLocalModel(List<string> models, string? preferred)
     {
-        if (!string.IsNullOrWhiteSpace(preferred) &&
-            models.Any(m => m.Equals(preferred, StringComparison.OrdinalIgnoreCase)))
-            return preferred;
+        var listed = string.IsNullOrWhiteSpace(preferred)
+            ? null
+            : models.FirstOrDefault(m => m.Equals(preferred, StringComparison.OrdinalIgnoreCase));
+        if (listed != null)
+            return listed;
 
         // Otherwise takes the first name not containing "embed" or "whisper", so a model listed
         // under those names is skipped in favour of one that can chat; if all names contain them,
@@ -655,7 +659,7 @@ public sealed class OfflineQuizGeneratorEngine
         var t = topic.ToLowerInvariant();
 
         // Keywords in English, Indonesian and Arabic are matched as substrings, so short keywords
-        // also match inside longer words.
+        // also match inside longer words; only "ai" must stand as a word, as "daily" holds it.
         if (HasAny(t, "library", "book", "read", "study", "school", "class", "exam", "campus", "university",
                    "perpustakaan", "buku", "sekolah", "kelas", "belajar", "ujian",
                    "مكتبة", "كتاب", "مدرسة", "دراسة", "فصل", "قراءة"))
@@ -681,9 +685,9 @@ public sealed class OfflineQuizGeneratorEngine
                    "مكتب", "عمل", "اجتماع", "وظيفة"))
             return "office";
 
-        if (HasAny(t, "tech", "computer", "internet", "digital", "science", "environment", "climate", "energy", "ai", "robot",
+        if (HasAny(t, "tech", "computer", "internet", "digital", "science", "environment", "climate", "energy", "robot",
                    "teknologi", "komputer", "sains", "lingkungan",
-                   "تقنية", "حاسوب", "علوم", "بيئة"))
+                   "تقنية", "حاسوب", "علوم", "بيئة") || Regex.IsMatch(t, @"\bai\b"))
             return "technology";
 
         return "daily";

@@ -1,3 +1,4 @@
+using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
 using Microsoft.Data.Sqlite;
@@ -288,10 +289,22 @@ UPDATE PronunciationResults SET ClassName = COALESCE((SELECT Name FROM Classes O
         add.ExecuteNonQuery();
     }
 
+    /// <summary>PBKDF2-SHA256 dengan salt acak per akun, disimpan sebagai "pbkdf2$salt$hash".</summary>
     public static string HashSecret(string input)
     {
-        byte[] hashBytes = System.Security.Cryptography.SHA256.HashData(Encoding.UTF8.GetBytes("ELRATOR_SALT_V5:" + input));
-        return Convert.ToHexString(hashBytes);
+        byte[] salt = RandomNumberGenerator.GetBytes(16);
+        byte[] hashBytes = Rfc2898DeriveBytes.Pbkdf2(input, salt, 100_000, HashAlgorithmName.SHA256, 32);
+        return $"pbkdf2${Convert.ToHexString(salt)}${Convert.ToHexString(hashBytes)}";
+    }
+
+    /// <summary>Cocokkan password dengan hash tersimpan; hash lama (SHA-256 bersalt tetap) tetap terbaca.</summary>
+    public static bool VerifySecret(string storedHash, string input)
+    {
+        var parts = storedHash.Split('$');
+        if (parts.Length != 3)
+            return string.Equals(storedHash, Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes("ELRATOR_SALT_V5:" + input))), StringComparison.OrdinalIgnoreCase);
+        byte[] hashBytes = Rfc2898DeriveBytes.Pbkdf2(input, Convert.FromHexString(parts[1]), 100_000, HashAlgorithmName.SHA256, 32);
+        return CryptographicOperations.FixedTimeEquals(hashBytes, Convert.FromHexString(parts[2]));
     }
 
     public void CreateOrUpdateUser(string username, string plainPassword, string displayName, string role = "Teacher", string defaultSubject = "Bahasa Inggris")
@@ -446,7 +459,7 @@ ORDER BY CASE WHEN Role='Admin' THEN 0 ELSE 1 END, DisplayName COLLATE NOCASE;";
         if (reader.Read())
         {
             string hash = reader.GetString(5);
-            if (string.Equals(hash, HashSecret(plainPassword ?? ""), StringComparison.OrdinalIgnoreCase))
+            if (VerifySecret(hash, plainPassword ?? ""))
             {
                 return (true, new TeacherAccount
                 {

@@ -547,11 +547,17 @@ public sealed class CrashReportManager : IDisposable
             {
                 foreach (var f in Directory.GetFiles(_pendingDir, "report_*.json").OrderBy(x => x))
                 {
-                    // An unreadable file throws to the outer catch, which stops loading the files
-                    // after it.
-                    var json = File.ReadAllText(f);
-                    var rep = JsonSerializer.Deserialize<DiagnosticCrashReport>(json);
-                    if (rep != null) _lanForwardQueue.Enqueue(rep);
+                    // An unreadable file is skipped; the files after it still load.
+                    try
+                    {
+                        var json = File.ReadAllText(f);
+                        var rep = JsonSerializer.Deserialize<DiagnosticCrashReport>(json);
+                        if (rep != null) _lanForwardQueue.Enqueue(rep);
+                    }
+                    catch
+                    {
+                        /* Skip */
+                    }
                 }
             }
             catch

@@ -71,6 +71,10 @@ public sealed class StudentControlClient : IDisposable
                     targetPort = beacon.ControlPort;
                 }
             }
+            else
+            {
+                LastBeacon = new DiscoveryBeacon { TeacherIp = targetIp, ControlPort = targetPort };
+            }
 
             if (string.IsNullOrWhiteSpace(targetIp))
             {
