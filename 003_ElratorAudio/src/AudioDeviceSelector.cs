@@ -3,7 +3,7 @@
  * session default first and names containing "USB" next. Device choice always goes through
  * ResolveDevice: an active preferred ID wins, then the default if it looks like USB or several
  * explorer sessions exist, then the first USB endpoint, then the default anyway. The volume
- * methods resolve a device on every call, so they follow default changes. The constructor
+ * methods resolve a device on every call, so they follow default changes, and release it after. The constructor
  * registers for endpoint notifications, which raise DevicesChanged, and Dispose unregisters them.
  */
 using Elrator.Audio;
@@ -158,7 +158,7 @@ namespace Elrator.Audio
         {
             try
             {
-                var device = ResolveRenderDevice(preferredId);
+                using var device = ResolveRenderDevice(preferredId);
                 // 80 is returned both when no device exists and on error, so callers can't tell it
                 // from a real 80%.
                 if (device is null) return 80;
@@ -172,7 +172,7 @@ namespace Elrator.Audio
         {
             try
             {
-                var device = ResolveRenderDevice(preferredId);
+                using var device = ResolveRenderDevice(preferredId);
                 if (device is null) return;
                 // Input is clamped first: 150 becomes 1.0 and -5 becomes 0.
                 float limited = Math.Clamp(percent, 0, 100) / 100f;
@@ -190,7 +190,7 @@ namespace Elrator.Audio
         {
             try
             {
-                var device = ResolveCaptureDevice(preferredId);
+                using var device = ResolveCaptureDevice(preferredId);
                 // 85 is returned both when no capture device exists and on error.
                 if (device is null) return 85;
                 return (int)Math.Round(device.AudioEndpointVolume.MasterVolumeLevelScalar * 100f);
@@ -206,7 +206,7 @@ namespace Elrator.Audio
         {
             try
             {
-                var device = ResolveCaptureDevice(preferredId);
+                using var device = ResolveCaptureDevice(preferredId);
                 if (device is null) return;
                 float limited = Math.Clamp(percent, 0, 100) / 100f;
                 if (forceUnmute && device.AudioEndpointVolume.Mute) device.AudioEndpointVolume.Mute = false;

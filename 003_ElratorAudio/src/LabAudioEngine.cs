@@ -959,8 +959,14 @@ public sealed class LabAudioEngine : IDisposable
 
                 Interlocked.Increment(ref _packetsReceived);
                 // GetOrAdd creates the stream, and adds it to the mixer, on the first packet from
-                // a sender; the payload after the header is then queued.
-                _remoteStreams.GetOrAdd(senderId, id => CreateRemoteStream(id, false)).EnqueuePacket(seq, incomingCodec, buffer, 12, buffer.Length - 12);
+                // a sender; the payload after the header is then queued. The lock keeps the two
+                // receive loops from both creating a stream for the same new sender.
+                RemoteVoiceStream remote;
+                lock (_remoteStreams)
+                {
+                    remote = _remoteStreams.GetOrAdd(senderId, id => CreateRemoteStream(id, false));
+                }
+                remote.EnqueuePacket(seq, incomingCodec, buffer, 12, buffer.Length - 12);
             }
             catch (OperationCanceledException)
             {
