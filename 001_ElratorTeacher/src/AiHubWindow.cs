@@ -466,9 +466,10 @@ public partial class AiHubWindow : Window
 
     private async void BtnTestDirectApi_Click(object sender, RoutedEventArgs e)
     {
-        // Applies provider and key to the in-memory client only, then tests them. Nothing is
-        // written to the database, and UseDirectApi is left as it was.
+        // Applies provider and key to the in-memory client only, tests them, then puts the
+        // client's own back. Nothing is written to the database, and UseDirectApi is left as it was.
         if (!_isAdmin) return;
+        var (savedProvider, savedKey) = (_aiClient.DirectProvider, _aiClient.DirectApiKey);
         BtnTestDirectApi.IsEnabled = false;
         BtnSaveDirectApi.IsEnabled = false;
         TxtAiHubStatus.Text = UiAppearanceManager.T("AiCheckingBalance");
@@ -524,6 +525,7 @@ public partial class AiHubWindow : Window
         }
         finally
         {
+            (_aiClient.DirectProvider, _aiClient.DirectApiKey) = (savedProvider, savedKey);
             BtnTestDirectApi.IsEnabled = true;
             BtnSaveDirectApi.IsEnabled = true;
         }
@@ -972,13 +974,23 @@ public partial class AiHubWindow : Window
         };
         if (!sfd.ShowDialog().GetValueOrDefault()) return;
 
-        // Passes the readable labels, not the sanitized file-name parts, to the exporter.
-        Elrator.Core.Export.ExcelXlsxExporter.ExportSpeakingScores(
-            sfd.FileName,
-            results,
-            _schoolName,
-            classLabel,
-            subjectLabel);
+        // Passes the readable labels, not the sanitized file-name parts, to the exporter. A file
+        // that is open elsewhere or not writable is reported instead of crashing the window.
+        try
+        {
+            Elrator.Core.Export.ExcelXlsxExporter.ExportSpeakingScores(
+                sfd.FileName,
+                results,
+                _schoolName,
+                classLabel,
+                subjectLabel);
+        }
+        catch (Exception ex)
+        {
+            TxtAiHubStatus.Text = ex.Message;
+            MessageBox.Show(ex.Message, UiAppearanceManager.T("AiHubTitle"), MessageBoxButton.OK, MessageBoxImage.Warning);
+            return;
+        }
         MessageBox.Show(
             UiAppearanceManager.T("AiExportCsvDone"),
             UiAppearanceManager.T("AiHubTitle"), MessageBoxButton.OK, MessageBoxImage.Information);

@@ -282,7 +282,7 @@ public partial class NetPlayerWindow : Window
             // The slider maximum is at least 1, so a 0.4-second clip still gets a usable range of
             // 0 to 1.
             SldSeek.Maximum = Math.Max(1, dur.TotalSeconds);
-            TxtDuration.Text = dur.ToString(@"mm\:ss");
+            TxtDuration.Text = dur.ToString(dur.TotalHours >= 1 ? @"h\:mm\:ss" : @"mm\:ss");
         }
     }
 
@@ -311,7 +311,7 @@ public partial class NetPlayerWindow : Window
         var pos = TeacherMedia.Position.TotalSeconds;
         // Clamped because Position can run slightly past the duration used for Maximum.
         SldSeek.Value = Math.Clamp(pos, 0, SldSeek.Maximum);
-        TxtElapsed.Text = TeacherMedia.Position.ToString(@"mm\:ss");
+        TxtElapsed.Text = TeacherMedia.Position.ToString(TeacherMedia.Position.TotalHours >= 1 ? @"h\:mm\:ss" : @"mm\:ss");
     }
 
     private void SldSeek_DragStart(object sender, MouseButtonEventArgs e)
@@ -326,7 +326,7 @@ public partial class NetPlayerWindow : Window
         {
             // The player is moved before SendPayload, so the SEEK payload reads the new Position.
             TeacherMedia.Position = TimeSpan.FromSeconds(SldSeek.Value);
-            TxtElapsed.Text = TeacherMedia.Position.ToString(@"mm\:ss");
+            TxtElapsed.Text = TeacherMedia.Position.ToString(TeacherMedia.Position.TotalHours >= 1 ? @"h\:mm\:ss" : @"mm\:ss");
             SendPayload("SEEK");
         }
     }

@@ -166,8 +166,8 @@ public partial class QuickPollWindow : Window
     public void IngestVote(QuickPollVotePayload vote)
     {
         // The ordinal id match drops votes for earlier polls and any vote that arrives before a
-        // poll has started.
-        if (ActivePoll is null || !string.Equals(ActivePoll.PollId, vote.PollId, StringComparison.Ordinal))
+        // poll has started or after it was stopped.
+        if (ActivePoll is null || !ActivePoll.IsActive || !string.Equals(ActivePoll.PollId, vote.PollId, StringComparison.Ordinal))
         {
             return;
         }
