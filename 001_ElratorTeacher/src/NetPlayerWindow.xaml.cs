@@ -274,6 +274,9 @@ public partial class NetPlayerWindow : Window
         StopPlayback();
     }
 
+    /// <summary>Shows "mm:ss", with the hours in front from one hour up, e.g. "1:15:00".</summary>
+    private static string FormatClock(TimeSpan t) => t.ToString(t.TotalHours >= 1 ? @"h\:mm\:ss" : @"mm\:ss");
+
     private void TeacherMedia_MediaOpened(object sender, RoutedEventArgs e)
     {
         if (TeacherMedia.NaturalDuration.HasTimeSpan)
@@ -282,7 +285,7 @@ public partial class NetPlayerWindow : Window
             // The slider maximum is at least 1, so a 0.4-second clip still gets a usable range of
             // 0 to 1.
             SldSeek.Maximum = Math.Max(1, dur.TotalSeconds);
-            TxtDuration.Text = dur.ToString(dur.TotalHours >= 1 ? @"h\:mm\:ss" : @"mm\:ss");
+            TxtDuration.Text = FormatClock(dur);
         }
     }
 
@@ -311,7 +314,7 @@ public partial class NetPlayerWindow : Window
         var pos = TeacherMedia.Position.TotalSeconds;
         // Clamped because Position can run slightly past the duration used for Maximum.
         SldSeek.Value = Math.Clamp(pos, 0, SldSeek.Maximum);
-        TxtElapsed.Text = TeacherMedia.Position.ToString(TeacherMedia.Position.TotalHours >= 1 ? @"h\:mm\:ss" : @"mm\:ss");
+        TxtElapsed.Text = FormatClock(TeacherMedia.Position);
     }
 
     private void SldSeek_DragStart(object sender, MouseButtonEventArgs e)
@@ -326,7 +329,7 @@ public partial class NetPlayerWindow : Window
         {
             // The player is moved before SendPayload, so the SEEK payload reads the new Position.
             TeacherMedia.Position = TimeSpan.FromSeconds(SldSeek.Value);
-            TxtElapsed.Text = TeacherMedia.Position.ToString(TeacherMedia.Position.TotalHours >= 1 ? @"h\:mm\:ss" : @"mm\:ss");
+            TxtElapsed.Text = FormatClock(TeacherMedia.Position);
             SendPayload("SEEK");
         }
     }

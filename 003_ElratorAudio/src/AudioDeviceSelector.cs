@@ -3,8 +3,9 @@
  * session default first and names containing "USB" next. Device choice always goes through
  * ResolveDevice: an active preferred ID wins, then the default if it looks like USB or several
  * explorer sessions exist, then the first USB endpoint, then the default anyway. The volume
- * methods resolve a device on every call, so they follow default changes, and release it after. The constructor
- * registers for endpoint notifications, which raise DevicesChanged, and Dispose unregisters them.
+ * methods resolve a device on every call, so they follow default changes, and release it after.
+ * The constructor registers for endpoint notifications, which raise DevicesChanged, and Dispose
+ * unregisters them.
  */
 using Elrator.Audio;
 using System;

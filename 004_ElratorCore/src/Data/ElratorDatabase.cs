@@ -293,9 +293,11 @@ UPDATE PronunciationResults SET ClassName = COALESCE((SELECT Name FROM Classes O
     public static string HashSecret(string input)
     {
         byte[] salt = RandomNumberGenerator.GetBytes(16);
-        byte[] hashBytes = Rfc2898DeriveBytes.Pbkdf2(input, salt, 100_000, HashAlgorithmName.SHA256, 32);
-        return $"pbkdf2${Convert.ToHexString(salt)}${Convert.ToHexString(hashBytes)}";
+        return $"pbkdf2${Convert.ToHexString(salt)}${Convert.ToHexString(Pbkdf2(input, salt))}";
     }
+
+    private static byte[] Pbkdf2(string input, byte[] salt)
+        => Rfc2898DeriveBytes.Pbkdf2(input, salt, 100_000, HashAlgorithmName.SHA256, 32);
 
     /// <summary>Cocokkan password dengan hash tersimpan; hash lama (SHA-256 bersalt tetap) tetap terbaca.</summary>
     public static bool VerifySecret(string storedHash, string input)
@@ -303,8 +305,7 @@ UPDATE PronunciationResults SET ClassName = COALESCE((SELECT Name FROM Classes O
         var parts = storedHash.Split('$');
         if (parts.Length != 3)
             return string.Equals(storedHash, Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes("ELRATOR_SALT_V5:" + input))), StringComparison.OrdinalIgnoreCase);
-        byte[] hashBytes = Rfc2898DeriveBytes.Pbkdf2(input, Convert.FromHexString(parts[1]), 100_000, HashAlgorithmName.SHA256, 32);
-        return CryptographicOperations.FixedTimeEquals(hashBytes, Convert.FromHexString(parts[2]));
+        return CryptographicOperations.FixedTimeEquals(Pbkdf2(input, Convert.FromHexString(parts[1])), Convert.FromHexString(parts[2]));
     }
 
     public void CreateOrUpdateUser(string username, string plainPassword, string displayName, string role = "Teacher", string defaultSubject = "Bahasa Inggris")
