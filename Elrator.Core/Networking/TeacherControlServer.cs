@@ -100,21 +100,20 @@ public sealed class TeacherControlServer : IDisposable
         {
             try
             {
-                var provider = BeaconProvider;
-                var beacon = provider?.Invoke();
+                var beacon = BeaconProvider?.Invoke();
                 if (beacon is not null)
                 {
-                    foreach (var (wifiBind, defaultTarget) in NetworkUtils.GetLanBroadcastTargets())
+                    foreach (var (localIp, broadcast) in NetworkUtils.GetLanBroadcastTargets())
                     {
                         try
                         {
-                            beacon.TeacherIp = wifiBind.ToString();
+                            beacon.TeacherIp = localIp.ToString();
                             var payload = Encoding.UTF8.GetBytes(JsonSerializer.Serialize(beacon));
 
-                            using var udp = new UdpClient(new IPEndPoint(wifiBind, port: 0));
+                            using var udp = new UdpClient(new IPEndPoint(localIp, port: 0));
                             udp.EnableBroadcast = true;
                             await udp.SendAsync(payload, payload.Length,
-                                new IPEndPoint(defaultTarget, _discoveryPort))
+                                new IPEndPoint(broadcast, _discoveryPort))
                                 .ConfigureAwait(false);
                         }
                         catch { /* Do not abort discovery overall loop on a single NIC error */ }
@@ -192,17 +191,17 @@ public sealed class TeacherControlServer : IDisposable
             Buffer.BlockCopy(macBytes, 0, packet, 6 + i * 6, 6);
 
         // Try every IPv4 interface broadcast address.
-        foreach (var (wifiBind, defaultTarget) in NetworkUtils.GetLanBroadcastTargets())
+        foreach (var (localIp, broadcast) in NetworkUtils.GetLanBroadcastTargets())
         {
             try
             {
-                var udp = new UdpClient(new IPEndPoint(wifiBind, port: 0))
+                var udp = new UdpClient(new IPEndPoint(localIp, port: 0))
                 {
                     EnableBroadcast = true
                 };
                 using (udp)
                 {
-                    udp.Send(packet, packet.Length, new IPEndPoint(defaultTarget, port: 9));
+                    udp.Send(packet, packet.Length, new IPEndPoint(broadcast, port: 9));
 
                     // Also send to the limited broadcast address
                     udp.Send(packet, packet.Length, new IPEndPoint(IPAddress.Broadcast, port: 9));
@@ -280,11 +279,11 @@ public sealed class TeacherControlServer : IDisposable
         {
             await foreach (var chunk in _sendQueue.Reader.ReadAllAsync(ct).ConfigureAwait(false))
             {
-                var t = Math.Clamp(15 + chunk.Length / 65536, 15, 90);
-                using var w = CancellationTokenSource.CreateLinkedTokenSource(ct);
-                w.CancelAfter(TimeSpan.FromSeconds(t));
-                await stream.WriteAsync(chunk, w.Token).ConfigureAwait(false);
-                await stream.FlushAsync(w.Token).ConfigureAwait(false);
+                var timeout = Math.Clamp(15 + chunk.Length / 65536, 15, 90);
+                using var writeTimeout = CancellationTokenSource.CreateLinkedTokenSource(ct);
+                writeTimeout.CancelAfter(TimeSpan.FromSeconds(timeout));
+                await stream.WriteAsync(chunk, writeTimeout.Token).ConfigureAwait(false);
+                await stream.FlushAsync(writeTimeout.Token).ConfigureAwait(false);
             }
         }
 
