@@ -369,7 +369,7 @@ public sealed class ElratorAiClient
         {
             var cleanText = text.Trim();
             var voice = string.Equals(voiceGender, "male", StringComparison.OrdinalIgnoreCase) ? "Charon" : "Kore";
-            var prompt = language switch
+            var langLabel = language switch
             {
                 "ar" => "Arabic (Fusha, clear native accent)",
                 "id" => "Indonesian (natural clear pronunciation)",
@@ -382,7 +382,7 @@ public sealed class ElratorAiClient
             // instruction sits in front of the text in the same part.
             var payload = new
             {
-                contents = new[] { new { parts = new[] { new { text = $"Read the following {prompt} text clearly and naturally at a language-learning pace:\n\n" + cleanText } } } },
+                contents = new[] { new { parts = new[] { new { text = $"Read the following {langLabel} text clearly and naturally at a language-learning pace:\n\n" + cleanText } } } },
                 generationConfig = new
                 {
                     responseModalities = new[] { "AUDIO" },
@@ -424,8 +424,8 @@ public sealed class ElratorAiClient
                             && !string.IsNullOrWhiteSpace(dataEl.GetString()))
                         {
                             b64 = dataEl.GetString()!;
-                            if (inline.TryGetProperty("mimeType", out var MimeTypeEl) && !string.IsNullOrWhiteSpace(MimeTypeEl.GetString()))
-                                mime = MimeTypeEl.GetString()!;
+                            if (inline.TryGetProperty("mimeType", out var mimeTypeEl) && !string.IsNullOrWhiteSpace(mimeTypeEl.GetString()))
+                                mime = mimeTypeEl.GetString()!;
                             break;
                         }
                     }
@@ -471,11 +471,11 @@ public sealed class ElratorAiClient
     {
         try
         {
-            var use = string.IsNullOrWhiteSpace(DirectModel) || DirectModel.Contains("gemini", StringComparison.OrdinalIgnoreCase)
+            var model = string.IsNullOrWhiteSpace(DirectModel) || DirectModel.Contains("gemini", StringComparison.OrdinalIgnoreCase)
                 ? "gpt-4o-mini" : DirectModel.Trim();
             using var req = new HttpRequestMessage(HttpMethod.Post, "https://api.openai.com/v1/chat/completions");
             req.Headers.Authorization = new AuthenticationHeaderValue("Bearer", DirectApiKey.Trim());
-            var payload = new { model = use, temperature = 0.25, messages };
+            var payload = new { model, temperature = 0.25, messages };
             req.Content = new StringContent(JsonSerializer.Serialize(payload), System.Text.Encoding.UTF8, "application/json");
             using var resp = await SharedHttp.SendAsync(req, ct);
             var body = await resp.Content.ReadAsStringAsync(ct);
@@ -553,12 +553,12 @@ public sealed class ElratorAiClient
             if (string.IsNullOrWhiteSpace(key))
                 return new AiTtsResult(false, null, ".mp3", cleanText, -1, "Azure Speech Key belum diisi (format: southeastasia|KEY).");
 
-            var vg = string.Equals(voiceGender, "male", StringComparison.OrdinalIgnoreCase);
+            var isMale = string.Equals(voiceGender, "male", StringComparison.OrdinalIgnoreCase);
             var voice = language switch
             {
-                "ar" => vg ? "ar-SA-HamedNeural" : "ar-SA-ZariyahNeural",
-                "id" => vg ? "id-ID-ArdiNeural" : "id-ID-GadisNeural",
-                _ => vg ? "en-US-GuyNeural" : "en-US-JennyNeural"
+                "ar" => isMale ? "ar-SA-HamedNeural" : "ar-SA-ZariyahNeural",
+                "id" => isMale ? "id-ID-ArdiNeural" : "id-ID-GadisNeural",
+                _ => isMale ? "en-US-GuyNeural" : "en-US-JennyNeural"
             };
             var xmlLang = voice.Substring(0, 5);
             // Escaping turns characters such as & and < into entities, so "Tom & Jerry" becomes
@@ -614,8 +614,7 @@ public sealed class ElratorAiClient
             var body = await resp.Content.ReadAsStringAsync(ct);
 
             using var doc = JsonDocument.Parse(body);
-            var rootEl = doc.RootElement;
-            var clone = rootEl.Clone();
+            var clone = doc.RootElement.Clone();
 
             // "ok" must be a JSON boolean, because GetBoolean throws on other kinds and the catch
             // turns that into a failure. The error is the gateway's "error" string, or "HTTP nnn"
@@ -721,7 +720,7 @@ public sealed class ElratorAiClient
         // differ from the input and falls back to it when absent. Credits are -1 when the field is
         // absent.
         var audioB64 = rootEl.TryGetProperty("audio_base64", out var ab64) ? ab64.GetString() ?? "" : "";
-        var ext = AudioExtOrDefault(rootEl.TryGetProperty("file_ext", out var ext2) ? ext2.GetString() : null, ".wav");
+        var ext = AudioExtOrDefault(rootEl.TryGetProperty("file_ext", out var extEl) ? extEl.GetString() : null, ".wav");
         var spokenText = rootEl.TryGetProperty("spoken_text", out var st) ? st.GetString() ?? text : text;
         var credits = rootEl.TryGetProperty("credits", out var c) ? c.GetInt32() : -1;
 
@@ -754,12 +753,11 @@ public sealed class ElratorAiClient
                 "{\"title\":\"...\",\"topic\":\"...\",\"duration_minutes\":15,\"pass_percentage\":70,\"questions\":[{\"question_text\":\"...\",\"listening_script\":\"short natural sentence to read aloud\",\"option_a\":\"...\",\"option_b\":\"...\",\"option_c\":\"...\",\"option_d\":\"...\",\"option_e\":\"\",\"correct_option\":\"A\"}]}";
 
             string raw;
-            string errText;
             if (IsDirectGemini)
             {
                 var (ok, text, error) = await DirectGeminiGenerateTextAsync(prompt, null, ct);
-                (raw, errText, _) = (text, error ?? "", ok);
-                if (!ok) return new AiQuizGenResult(false, null, -1, errText);
+                if (!ok) return new AiQuizGenResult(false, null, -1, error ?? "");
+                raw = text;
             }
             else
             {
@@ -768,8 +766,8 @@ public sealed class ElratorAiClient
                     new { role = "system", content = "You are a professional language teacher. Output strictly valid JSON only." },
                     new { role = "user", content = prompt }
                 }, ct);
-                (raw, errText, _) = (text, error ?? "", ok);
-                if (!ok) return new AiQuizGenResult(false, null, -1, errText);
+                if (!ok) return new AiQuizGenResult(false, null, -1, error ?? "");
+                raw = text;
             }
 
             try
@@ -817,8 +815,7 @@ public sealed class ElratorAiClient
                                 var audio = await GenerateNativeAudioAsync(hardwareId, schoolName, script, language, ct: ct);
                                 if (audio.Ok && audio.AudioBytes is not null)
                                 {
-                                    var audioDir = audioSaveDir;
-                                    audioFile = Path.Combine(audioDir, $"AIQuiz_{ts}_Q{order:00}{audio.FileExt}");
+                                    audioFile = Path.Combine(audioSaveDir, $"AIQuiz_{ts}_Q{order:00}{audio.FileExt}");
                                     File.WriteAllBytes(audioFile, audio.AudioBytes);
                                 }
                                 else
@@ -988,9 +985,8 @@ public sealed class ElratorAiClient
             try
             {
                 using var doc = JsonDocument.Parse(ExtractJsonObject(raw));
-                var el = doc.RootElement;
                 // Direct results are tagged "CloudPro" and report 9999 credits.
-                return (ParsePronunciationElement(req, el, "CloudPro"), 9999, null);
+                return (ParsePronunciationElement(req, doc.RootElement, "CloudPro"), 9999, null);
             }
             catch (Exception ex)
             {
@@ -1000,7 +996,7 @@ public sealed class ElratorAiClient
 
         // The gateway receives the same target, languages and audio, and returns the scores nested
         // under "result".
-        var postRes = await PostAsync(new
+        var (ok2, rootEl, error2) = await PostAsync(new
         {
             action = "pronunciation_pro",
             hardware_id = hardwareId,
@@ -1010,7 +1006,6 @@ public sealed class ElratorAiClient
             ui_language = req.UiLanguage,
             audio_base64 = req.AudioWavBase64
         }, ct);
-        var (ok2, rootEl, error2) = postRes;
 
         if (!ok2) return (null, -1, error2);
 

@@ -173,8 +173,7 @@ public sealed class CrashReportManager : IDisposable
 
         // The stack trace field receives ex.ToString(), which also carries the message and any
         // inner exceptions.
-        var report = RecordInternal(category, ex.GetType().FullName ?? ex.GetType().Name, msg, ex.ToString());
-        return report;
+        return RecordInternal(category, ex.GetType().FullName ?? ex.GetType().Name, msg, ex.ToString());
     }
 
     public DiagnosticCrashReport RecordError(string category, string message, string? details = null)
