@@ -7,21 +7,11 @@
  * The constructor registers for endpoint notifications, which raise DevicesChanged, and Dispose
  * unregisters them.
  */
-using Elrator.Audio;
 using System;
-
 using System.Collections.Generic;
-
 using System.Diagnostics;
-
-
 using System.Linq;
-
 using NAudio.CoreAudioApi;
-
-
-
-
 
 namespace Elrator.Audio
 {
@@ -48,9 +38,9 @@ namespace Elrator.Audio
             catch { }
         }
 
-        public List<AudioEndpointItem> GetCaptureDevices() => ListDevices(NAudio.CoreAudioApi.DataFlow.Capture);
+        public List<AudioEndpointItem> GetCaptureDevices() => ListDevices(DataFlow.Capture);
 
-        public List<AudioEndpointItem> GetRenderDevices() => ListDevices(NAudio.CoreAudioApi.DataFlow.Render);
+        public List<AudioEndpointItem> GetRenderDevices() => ListDevices(DataFlow.Render);
 
         /// <summary>
         /// Counts distinct non-zero explorer session IDs, so sessions 1 and 2 give true and session
@@ -81,13 +71,13 @@ namespace Elrator.Audio
         /// <summary>
         /// Communications is tried only when the Multimedia lookup throws; null when both throw.
         /// </summary>
-        private MMDevice? GetSessionDefaultEndpoint(NAudio.CoreAudioApi.DataFlow flow)
+        private MMDevice? GetSessionDefaultEndpoint(DataFlow flow)
         {
-            try { return _enumerator.GetDefaultAudioEndpoint(flow, NAudio.CoreAudioApi.Role.Multimedia); } catch { }
-            try { return _enumerator.GetDefaultAudioEndpoint(flow, NAudio.CoreAudioApi.Role.Communications); } catch { return null; }
+            try { return _enumerator.GetDefaultAudioEndpoint(flow, Role.Multimedia); } catch { }
+            try { return _enumerator.GetDefaultAudioEndpoint(flow, Role.Communications); } catch { return null; }
         }
 
-        private List<AudioEndpointItem> ListDevices(NAudio.CoreAudioApi.DataFlow flow)
+        private List<AudioEndpointItem> ListDevices(DataFlow flow)
         {
             var items = new List<AudioEndpointItem>();
             // Read before enumerating so each item can be flagged by ID; a null default flags
@@ -111,12 +101,12 @@ namespace Elrator.Audio
         }
 
         public MMDevice? ResolveCaptureDevice(string? preferredId = null)
-            => ResolveDevice(NAudio.CoreAudioApi.DataFlow.Capture, preferredId);
+            => ResolveDevice(DataFlow.Capture, preferredId);
 
         public MMDevice? ResolveRenderDevice(string? preferredId = null)
-            => ResolveDevice(NAudio.CoreAudioApi.DataFlow.Render, preferredId);
+            => ResolveDevice(DataFlow.Render, preferredId);
 
-        private MMDevice? ResolveDevice(NAudio.CoreAudioApi.DataFlow flow, string? preferredId)
+        private MMDevice? ResolveDevice(DataFlow flow, string? preferredId)
         {
             try
             {
@@ -124,9 +114,9 @@ namespace Elrator.Audio
                 {
                     // A stale or inactive preferred ID falls through to the automatic choice
                     // instead of failing.
-                    var explicit_ = _enumerator.EnumerateAudioEndPoints(flow, DeviceState.Active)
+                    var preferred = _enumerator.EnumerateAudioEndPoints(flow, DeviceState.Active)
                         .FirstOrDefault(d => d.ID == preferredId);
-                    if (explicit_ != null) return explicit_;
+                    if (preferred != null) return preferred;
                 }
 
                 var sessionDefault = GetSessionDefaultEndpoint(flow);
@@ -224,7 +214,7 @@ namespace Elrator.Audio
         public void OnDeviceStateChanged(string deviceId, DeviceState newState) => DevicesChanged?.Invoke();
         public void OnDeviceAdded(string pwstrDeviceId) => DevicesChanged?.Invoke();
         public void OnDeviceRemoved(string deviceId) => DevicesChanged?.Invoke();
-        public void OnDefaultDeviceChanged(NAudio.CoreAudioApi.DataFlow flow, Role role, string defaultDeviceId) => DevicesChanged?.Invoke();
+        public void OnDefaultDeviceChanged(DataFlow flow, Role role, string defaultDeviceId) => DevicesChanged?.Invoke();
         /// <summary>
         /// Property changes such as a new friendly name aren't forwarded.
         /// </summary>
