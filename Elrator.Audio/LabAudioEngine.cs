@@ -222,7 +222,7 @@ public sealed class LabAudioEngine : IDisposable
         _opusEncoder.UseInbandFEC = true;
         // Sets the expected loss figure to 10 percent; Opus uses this figure to decide how much
         // FEC data to embed.
-        _opusEncoder.PacketLossPercent = FrameMs;
+        _opusEncoder.PacketLossPercent = 10;
 
         // Unsubscribed in Dispose. Until then, device arrivals and removals trigger a debounced
         // restart.
@@ -423,10 +423,8 @@ public sealed class LabAudioEngine : IDisposable
         }
 
         // The preferred port is filtered out here so that it is not tried twice.
-        var rangeCandidates = Enumerable.Range(rangeStart, rangeEnd - rangeStart + 1)
-            .Where(p => p != preferredPort)
-            .ToList();
-        candidates.AddRange(rangeCandidates);
+        candidates.AddRange(Enumerable.Range(rangeStart, rangeEnd - rangeStart + 1)
+            .Where(p => p != preferredPort));
 
         // Last resort: let the OS pick any free port.
         candidates.Add(0);
@@ -643,7 +641,7 @@ public sealed class LabAudioEngine : IDisposable
         // 3840 bytes of slack. The byte count includes every channel and sample width, so the
         // estimate over-allocates. For example, a 20 ms stereo float buffer at 48 kHz is 7680
         // bytes, giving 7680 + 3840 = 11520 bytes for at most 1920 bytes of output.
-        var estimatedMaxOut = (int)(e.BytesRecorded * (48000.0 / Math.Max(8000, fmt.SampleRate))) + 3840;
+        var estimatedMaxOut = (int)(e.BytesRecorded * (SampleRate / (double)Math.Max(8000, fmt.SampleRate))) + 3840;
         var upsampledData48k = new byte[Math.Max(3840, estimatedMaxOut)];
 
         int total48kBytes = ConvertCaptureTo48kMono16Smooth(e.Buffer, e.BytesRecorded, fmt, upsampledData48k.AsSpan());
@@ -821,7 +819,7 @@ public sealed class LabAudioEngine : IDisposable
         {
             // A PCM payload is the 480 samples as little-endian 16-bit values: 12 + 960 = 972
             // bytes.
-            packet = new byte[12 + 960];
+            packet = new byte[12 + FrameBytesPcm16];
             for (int i = 0; i < FrameSamples; i++)
             {
                 BinaryPrimitives.WriteInt16LittleEndian(packet.AsSpan(12 + (i * 2), 2), shortSamples[i]);
@@ -1665,7 +1663,7 @@ public sealed class LabAudioEngine : IDisposable
         private const int TrimTargetFrames = 8;
         private const int MaxPlcStreak = 4;
 
-        public WaveFormat WaveFormat { get; } = WaveFormat.CreateIeeeFloatWaveFormat(48000, 1);
+        public WaveFormat WaveFormat { get; } = WaveFormat.CreateIeeeFloatWaveFormat(SampleRate, 1);
         public DateTime LastPacketUtc { get; private set; } = DateTime.UtcNow;
         /// <summary>
         /// Volatile read because the render thread changes _adaptivePrebufferFrames while other
@@ -1839,10 +1837,9 @@ public sealed class LabAudioEngine : IDisposable
         /// </summary>
         public int Read(float[] buffer, int offset, int count)
         {
-            int outSamplesNeeded = count;
             int totalWritten = 0;
 
-            while (totalWritten < outSamplesNeeded)
+            while (totalWritten < count)
             {
                 if (_currentFrame is null || _currentOffset >= _currentFrame.Length)
                 {
@@ -1851,18 +1848,18 @@ public sealed class LabAudioEngine : IDisposable
 
                     if (_currentFrame is null)
                     {
-                        int rem = outSamplesNeeded - totalWritten;
+                        int rem = count - totalWritten;
                         int absOffset = offset + totalWritten;
                         for (int i = 0; i < rem; i++)
                         {
                             buffer[absOffset + i] = 0f;
                         }
 
-                        return outSamplesNeeded;
+                        return count;
                     }
                 }
 
-                int slots = Math.Min(_currentFrame.Length - _currentOffset, outSamplesNeeded - totalWritten);
+                int slots = Math.Min(_currentFrame.Length - _currentOffset, count - totalWritten);
                 int dst = offset + totalWritten;
                 for (int i = 0; i < slots; i++)
                 {
@@ -1873,7 +1870,7 @@ public sealed class LabAudioEngine : IDisposable
                 totalWritten += slots;
             }
 
-            return outSamplesNeeded;
+            return count;
         }
 
         private float[]? PullNext10MsFrame()
@@ -1902,11 +1899,11 @@ public sealed class LabAudioEngine : IDisposable
 
                 if (!_isPlaying)
                 {
-                    int buf = _packetQueue.Count;
+                    int queued = _packetQueue.Count;
                     // A burst shorter than the prebuffer still plays once 40 ms pass with no new
                     // packet, so a short final phrase is not held back forever.
-                    bool trailingFlush = buf > 0 && (DateTime.UtcNow - LastPacketUtc).TotalMilliseconds >= 40;
-                    if (buf < _adaptivePrebufferFrames && !trailingFlush)
+                    bool trailingFlush = queued > 0 && (DateTime.UtcNow - LastPacketUtc).TotalMilliseconds >= 40;
+                    if (queued < _adaptivePrebufferFrames && !trailingFlush)
                     {
                         return null;
                     }
