@@ -75,13 +75,13 @@ namespace Elrator.UI
         {
             get
             {
-                var dir = System.IO.Path.Combine(
+                var dir = Path.Combine(
                     Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
                     "Elrator");
                 // Runs on every read of the path; CreateDirectory does nothing if the folder
                 // exists.
-                System.IO.Directory.CreateDirectory(dir);
-                return System.IO.Path.Combine(dir, "ui_preferences.json");
+                Directory.CreateDirectory(dir);
+                return Path.Combine(dir, "ui_preferences.json");
             }
         }
 
@@ -141,9 +141,9 @@ namespace Elrator.UI
         {
             try
             {
-                if (System.IO.File.Exists(PrefsFilePath))
+                if (File.Exists(PrefsFilePath))
                 {
-                    var json = System.IO.File.ReadAllText(PrefsFilePath);
+                    var json = File.ReadAllText(PrefsFilePath);
                     // A literal "null" file yields null and malformed JSON throws into the catch;
                     // both end with defaults.
                     return JsonSerializer.Deserialize<UiPreferences>(json) ?? new UiPreferences();
@@ -160,7 +160,7 @@ namespace Elrator.UI
                 var json = JsonSerializer.Serialize(prefs);
                 // Write errors are swallowed, so a failed save leaves the older file to be loaded
                 // on the next start.
-                System.IO.File.WriteAllText(PrefsFilePath, json);
+                File.WriteAllText(PrefsFilePath, json);
             }
             catch { /* best-effort */ }
         }
