@@ -273,9 +273,9 @@ public partial class AiHubWindow : Window
                 "cloud" => 2,
                 _ => 0
             };
-            var llmUrl = _db.GetSetting("AiLocalLlmUrl", "http://127.0.0.1:11434");
+            var llmUrl = _db.GetSetting("AiLocalLlmUrl", OfflineQuizGeneratorEngine.DefaultLocalLlmUrl);
             // A blank stored URL falls back to the same local default that GetSetting uses.
-            TxtLocalLlmUrl.Text = string.IsNullOrWhiteSpace(llmUrl) ? "http://127.0.0.1:11434" : llmUrl;
+            TxtLocalLlmUrl.Text = string.IsNullOrWhiteSpace(llmUrl) ? OfflineQuizGeneratorEngine.DefaultLocalLlmUrl : llmUrl;
             // The engine receives the URL at load, so the offline generator uses the stored
             // address even if Save is never pressed.
             _offlineQuiz.LocalLlmUrl = TxtLocalLlmUrl.Text.Trim();
@@ -343,11 +343,11 @@ public partial class AiHubWindow : Window
         TxtAiHubStatus.Text = "⏳ Memeriksa Local LLM (" + baseUrl + ")...";
         try
         {
-            var (ok, details, ping) = await _offlineQuiz.TestLocalLlmAsync(baseUrl);
-            // ok only changes the status prefix; the ping text is shown in both the status line
-            // and the message box either way.
-            TxtAiHubStatus.Text = ok ? "✅ " + ping : "ℹ️ " + ping;
-            MessageBox.Show(ping, UiAppearanceManager.T("AiHubTitle"), MessageBoxButton.OK, MessageBoxImage.Information);
+            var (ok, _, message) = await _offlineQuiz.TestLocalLlmAsync(baseUrl);
+            // ok only changes the status prefix; the message is shown in both the status line and
+            // the message box either way.
+            TxtAiHubStatus.Text = ok ? "✅ " + message : "ℹ️ " + message;
+            MessageBox.Show(message, UiAppearanceManager.T("AiHubTitle"), MessageBoxButton.OK, MessageBoxImage.Information);
         }
         catch (Exception ex)
         {
@@ -367,7 +367,7 @@ public partial class AiHubWindow : Window
         var url = TxtLocalLlmUrl.Text.Trim();
         // Blank input is replaced by the default and written back to the box, so the saved value
         // and the visible value stay the same.
-        if (string.IsNullOrWhiteSpace(url)) url = "http://127.0.0.1:11434";
+        if (string.IsNullOrWhiteSpace(url)) url = OfflineQuizGeneratorEngine.DefaultLocalLlmUrl;
         TxtLocalLlmUrl.Text = url;
         // Saves both mode and URL, then updates the engine, the badge and the owner in that order,
         // so all three see the same values.
@@ -477,8 +477,7 @@ public partial class AiHubWindow : Window
         try
         {
             var key = TxtDirectApiKey.Password.Trim();
-            var providerTag = (CmbDirectProvider.SelectedItem as ComboBoxItem)?.Tag?.ToString() ?? "gemini";
-            var provider = providerTag;
+            var provider = (CmbDirectProvider.SelectedItem as ComboBoxItem)?.Tag?.ToString() ?? "gemini";
 
             // Uses the same prefix inference in the same order as ApplyDirectInputsToClientAndDb,
             // so a test checks the provider that a later Save would store.
@@ -950,7 +949,7 @@ public partial class AiHubWindow : Window
         TxtAiHubStatus.Text = UiAppearanceManager.Tf("ScoreClearedStatusFmt", removed, scope);
     }
 
-    private void BtnExportSpeakingCsv_Click(object sender, RoutedEventArgs e)
+    private void BtnExportSpeakingXlsx_Click(object sender, RoutedEventArgs e)
     {
         var classFilter = GetSelectedSpeakingClassFilter();
         var subjectFilter = GetSelectedSpeakingSubjectFilter();
@@ -992,7 +991,7 @@ public partial class AiHubWindow : Window
             return;
         }
         MessageBox.Show(
-            UiAppearanceManager.T("AiExportCsvDone"),
+            UiAppearanceManager.T("AiExportXlsxDone"),
             UiAppearanceManager.T("AiHubTitle"), MessageBoxButton.OK, MessageBoxImage.Information);
     }
 
@@ -1005,8 +1004,8 @@ public partial class AiHubWindow : Window
     private void UpdateVoiceBtn(Button btn, string key, string baseLabel)
         {
             var spec = OfflinePiperTtsEngine.Catalog.First(v => v.Key == key);
-            bool inst = _piper.IsEngineInstalled && _piper.IsVoiceInstalled(spec);
-            btn.Content = inst ? "✓ " + baseLabel : "⬇ " + baseLabel;
-            btn.Style = (Style)FindResource(inst ? "GreenBtn" : (key == "en_female" ? "PrimaryBtn" : "SecondaryBtn"));
+            bool installed = _piper.IsEngineInstalled && _piper.IsVoiceInstalled(spec);
+            btn.Content = installed ? "✓ " + baseLabel : "⬇ " + baseLabel;
+            btn.Style = (Style)FindResource(installed ? "GreenBtn" : (key == "en_female" ? "PrimaryBtn" : "SecondaryBtn"));
         }
 }
