@@ -40,27 +40,27 @@ public partial class App : Application
             // may only be used from the thread that owns them.
             Dispatcher.InvokeAsync(() =>
             {
-                var w = MainWindow;
+                var target = MainWindow;
                 // Between sessions MainWindow may be null or a dashboard that has already closed.
                 // In that case the first loaded window, such as the login or activation dialog, is
                 // brought forward instead.
-                if (w == null || !w.IsLoaded)
+                if (target == null || !target.IsLoaded)
                 {
-                    foreach (Window ww in Windows)
+                    foreach (Window window in Windows)
                     {
-                        if (ww.IsLoaded)
+                        if (window.IsLoaded)
                         {
-                            w = ww;
+                            target = window;
                             break;
                         }
                     }
                 }
 
-                if (w != null)
+                if (target != null)
                 {
-                    if (!w.IsVisible) w.Show();
-                    if (w.WindowState == WindowState.Minimized) w.WindowState = WindowState.Normal;
-                    w.Activate();
+                    if (!target.IsVisible) target.Show();
+                    if (target.WindowState == WindowState.Minimized) target.WindowState = WindowState.Normal;
+                    target.Activate();
                 }
             });
         });

@@ -109,26 +109,26 @@ public partial class AudioSettingsWindow : Window
         // If the preferred ID is not in the list, for example because the device was unplugged,
         // index 0 is shown. The engine's preference is left unchanged because the guard is still
         // set.
-        int capSelIndex = 0;
+        int captureSelIndex = 0;
         for (int i = 0; i < _captureItems.Count; i++)
         {
             var item = _captureItems[i];
             var label = (item.IsUsb ? "[USB] " : "") + item.Name;
             CmbInputDevice.Items.Add(label);
-            if (item.Id == _engine.PreferredCaptureDeviceId) capSelIndex = i;
+            if (item.Id == _engine.PreferredCaptureDeviceId) captureSelIndex = i;
         }
-        if (CmbInputDevice.Items.Count > 0) CmbInputDevice.SelectedIndex = capSelIndex;
+        if (CmbInputDevice.Items.Count > 0) CmbInputDevice.SelectedIndex = captureSelIndex;
 
         CmbOutputDevice.Items.Clear();
-        int rndSelIndex = 0;
+        int renderSelIndex = 0;
         for (int i = 0; i < _renderItems.Count; i++)
         {
             var item = _renderItems[i];
             var label = (item.IsUsb ? "[USB] " : "") + item.Name;
             CmbOutputDevice.Items.Add(label);
-            if (item.Id == _engine.PreferredRenderDeviceId) rndSelIndex = i;
+            if (item.Id == _engine.PreferredRenderDeviceId) renderSelIndex = i;
         }
-        if (CmbOutputDevice.Items.Count > 0) CmbOutputDevice.SelectedIndex = rndSelIndex;
+        if (CmbOutputDevice.Items.Count > 0) CmbOutputDevice.SelectedIndex = renderSelIndex;
 
         _initializing = false;
     }
@@ -196,7 +196,7 @@ public partial class AudioSettingsWindow : Window
         // off.
         _engine.IsLoopbackTestEnabled = !_engine.IsLoopbackTestEnabled;
         BtnLoopback.Content = _engine.IsLoopbackTestEnabled ? UiAppearanceManager.T("BtnLoopbackOn", "") : UiAppearanceManager.T("BtnLoopbackOff", "");
-        BtnLoopback.Style = (System.Windows.Style)FindResource(_engine.IsLoopbackTestEnabled ? "GreenBtn" : "SecondaryBtn");
+        BtnLoopback.Style = (Style)FindResource(_engine.IsLoopbackTestEnabled ? "GreenBtn" : "SecondaryBtn");
     }
 
     private void BtnTestTone_Click(object sender, RoutedEventArgs e)

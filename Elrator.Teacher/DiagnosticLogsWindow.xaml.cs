@@ -9,6 +9,7 @@
 using Elrator.Core.Data;
 using Elrator.Core.Diagnostics;
 using Elrator.Core.Models;
+using Elrator.UI;
 using System;
 using System.Collections.Generic;
 using System.Windows;
@@ -35,7 +36,7 @@ namespace Elrator.Teacher
         public DiagnosticLogsWindow(CrashReportManager reporter, ElratorDatabase db)
         {
             InitializeComponent();
-            FlowDirection = Elrator.UI.UiAppearanceManager.CurrentFlowDirection;
+            FlowDirection = UiAppearanceManager.CurrentFlowDirection;
             _reporter = reporter; _db = db;
             ChkAutoUpload.IsChecked = _reporter.AutoUploadEnabled;
             _initializing = false;
@@ -59,7 +60,7 @@ namespace Elrator.Teacher
             TxtEmpty.Visibility = _reports.Count == 0 ? Visibility.Visible : Visibility.Collapsed;
             // With no reports, the detail box shows the active version, the log folder and the
             // upload endpoint instead of staying blank.
-            TxtReportDetail.Text = _reports.Count == 0 ? $"Versi Aktif: {Elrator.UI.UiAppearanceManager.AppVersionLabel} • Folder Log: {_reporter.LogsDirectory}\nEndpoint Otomatis: {"https://reports.example/api/crash-report.php"}" : "";
+            TxtReportDetail.Text = _reports.Count == 0 ? $"Versi Aktif: {UiAppearanceManager.AppVersionLabel} • Folder Log: {_reporter.LogsDirectory}\nEndpoint Otomatis: https://reports.example/api/crash-report.php" : "";
             // Items.Clear above resets the selection to -1, so choosing row 0 changes it and runs
             // the selection handler, which fills the details.
             if (_reports.Count > 0) LstReports.SelectedIndex = 0;
@@ -82,7 +83,7 @@ namespace Elrator.Teacher
             sb.AppendLine($"Kategori  : {r.Category} | {r.ExceptionType}");
             sb.AppendLine($"Pesan     : {r.Message}");
             // The stack trace section is added only when the trace has non-blank text.
-            if (!string.IsNullOrWhiteSpace(r.StackTrace)) { sb.AppendLine($"--- Stack Trace ---"); sb.AppendLine(r.StackTrace); }
+            if (!string.IsNullOrWhiteSpace(r.StackTrace)) { sb.AppendLine("--- Stack Trace ---"); sb.AppendLine(r.StackTrace); }
             TxtReportDetail.Text = sb.ToString();
         }
 
@@ -127,14 +128,14 @@ namespace Elrator.Teacher
             TxtDiagStatus.Text = "Mengirim log tertunda ke https://reports.example/ ...";
             try
             {
-                var (sent, failed) = await _reporter.FlushCloudUploadsNowAsync();
+                var (sent, remaining) = await _reporter.FlushCloudUploadsNowAsync();
                 // Reloaded so the rows show the new sent or pending state.
                 ReloadList();
-                // For example, 3 sent with 2 failed gives the partial message, which reports both
-                // counts.
-                TxtDiagStatus.Text = failed == 0
+                // For example, 3 sent with 2 still pending gives the partial message, which reports
+                // both counts.
+                TxtDiagStatus.Text = remaining == 0
                     ? $"Selesai! {sent} laporan berhasil dikirim ke reports.example."
-                    : $"Terkirim {sent} laporan ({failed} masih tertunda — pastikan PC Guru terhubung internet).";
+                    : $"Terkirim {sent} laporan ({remaining} masih tertunda — pastikan PC Guru terhubung internet).";
             }
             finally { BtnSendNow.IsEnabled = true; }
         }

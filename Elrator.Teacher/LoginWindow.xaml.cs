@@ -10,6 +10,8 @@
  */
 using Elrator.Core.Data;
 using Elrator.Core.Licensing;
+using Elrator.Core.Models;
+using Elrator.UI;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -25,9 +27,9 @@ namespace Elrator.Teacher
         /// Not readonly because BtnUpdateLicense_Click swaps it for a newly activated or reloaded
         /// licence.
         /// </summary>
-        private Elrator.Core.Licensing.LicensePayload _license;
-        public Elrator.Core.Licensing.LicensePayload ActiveLicense => _license;
-        public Elrator.Core.Models.TeacherAccount? LoggedInAccount { get; private set; }
+        private LicensePayload _license;
+        public LicensePayload ActiveLicense => _license;
+        public TeacherAccount? LoggedInAccount { get; private set; }
         public string LoggedInTeacherName => LoggedInAccount?.DisplayName ?? "Guru";
         public string SelectedClassName { get; private set; } = "Lab Bahasa Utama";
         public string SelectedSubject { get; private set; } = "Bahasa Inggris";
@@ -35,19 +37,19 @@ namespace Elrator.Teacher
         /// Loaded once in the constructor and used to match the typed or selected username to an
         /// account.
         /// </summary>
-        private readonly List<Elrator.Core.Models.TeacherAccount> _users;
+        private readonly List<TeacherAccount> _users;
 
-        public LoginWindow(ElratorDatabase db, Elrator.Core.Licensing.LicensePayload license)
+        public LoginWindow(ElratorDatabase db, LicensePayload license)
         {
             InitializeComponent();
-            FlowDirection = Elrator.UI.UiAppearanceManager.CurrentFlowDirection;
+            FlowDirection = UiAppearanceManager.CurrentFlowDirection;
             _db = db;
             _license = license;
             _users = _db.GetAllUsers();
             // "en" maps to index 1, "ar" to 2, and any other language to 0.
-            CmbLoginLang.SelectedIndex = Elrator.UI.UiAppearanceManager.CurrentLanguage switch { "en" => 1, "ar" => 2, _ => 0 };
+            CmbLoginLang.SelectedIndex = UiAppearanceManager.CurrentLanguage switch { "en" => 1, "ar" => 2, _ => 0 };
             RefreshLocalizedText();
-            TxtLoginVersion.Text = Elrator.UI.UiAppearanceManager.AppVersionLabel;
+            TxtLoginVersion.Text = UiAppearanceManager.AppVersionLabel;
             foreach (var u in _users) CmbUser.Items.Add(u.Username);
             foreach (var c in _db.GetScoreClassNames()) CmbClass.Items.Add(c);
             if (CmbClass.Items.Count > 0)
@@ -70,8 +72,7 @@ namespace Elrator.Teacher
         {
             // SelectedItem is null when the user typed a name instead of picking one, so the typed
             // text is used instead.
-            var userStr = CmbUser.SelectedItem?.ToString() ?? CmbUser.Text ?? "";
-            var uname = userStr.Trim();
+            var uname = (CmbUser.SelectedItem?.ToString() ?? CmbUser.Text ?? "").Trim();
             // Case-insensitive, so "Admin" and "admin" find the same account.
             var account = _users.FirstOrDefault(u => u.Username.Equals(uname, StringComparison.OrdinalIgnoreCase));
             if (account is not null)
@@ -102,13 +103,13 @@ namespace Elrator.Teacher
 
         private void RefreshLocalizedText()
         {
-            TxtLicenseBadge.Text = Elrator.UI.UiAppearanceManager.Tf("LicenseOfficialFmt", _license.SchoolName, _license.MaxSeats);
+            TxtLicenseBadge.Text = UiAppearanceManager.Tf("LicenseOfficialFmt", _license.SchoolName, _license.MaxSeats);
             if (_license.ExpiresAtUtc.HasValue)
             {
                 // Days left are rounded up and never below zero. For example, 1.2 days left shows
                 // 2, and an expiry already past shows 0.
-                var remaining = System.Math.Max(0, (int)Math.Ceiling((_license.ExpiresAtUtc.Value - DateTime.UtcNow).TotalDays));
-                TxtLicenseExpiry.Text = Elrator.UI.UiAppearanceManager.Tf("LicenseExpiryFmt", remaining, _license.ExpiresAtUtc.Value.ToLocalTime().ToString("dd MMM yyyy"));
+                var remaining = Math.Max(0, (int)Math.Ceiling((_license.ExpiresAtUtc.Value - DateTime.UtcNow).TotalDays));
+                TxtLicenseExpiry.Text = UiAppearanceManager.Tf("LicenseExpiryFmt", remaining, _license.ExpiresAtUtc.Value.ToLocalTime().ToString("dd MMM yyyy"));
                 // A licence with an expiry date gets the amber badge, while a permanent licence
                 // gets the blue one.
                 BdLicenseBadge.SetResourceReference(Border.BackgroundProperty, "BadgeAmberBgBrush");
@@ -117,12 +118,12 @@ namespace Elrator.Teacher
             }
             else
             {
-                TxtLicenseExpiry.Text = Elrator.UI.UiAppearanceManager.T("LicensePermanentTag", "");
+                TxtLicenseExpiry.Text = UiAppearanceManager.T("LicensePermanentTag", "");
                 BdLicenseBadge.SetResourceReference(Border.BackgroundProperty, "BadgeBlueBgBrush");
                 BdLicenseBadge.SetResourceReference(Border.BorderBrushProperty, "BrandBlueBrush");
                 TxtLicenseBadge.SetResourceReference(TextBlock.ForegroundProperty, "BadgeBlueFgBrush");
             }
-            BtnLoginTheme.Content = Elrator.UI.UiAppearanceManager.IsDarkTheme ? Elrator.UI.UiAppearanceManager.T("ThemeLightLabel", "") : Elrator.UI.UiAppearanceManager.T("ThemeDarkLabel", "");
+            BtnLoginTheme.Content = UiAppearanceManager.IsDarkTheme ? UiAppearanceManager.T("ThemeLightLabel", "") : UiAppearanceManager.T("ThemeDarkLabel", "");
         }
 
         private void BtnUpdateLicense_Click(object sender, RoutedEventArgs e)
@@ -163,14 +164,14 @@ namespace Elrator.Teacher
             if (!IsLoaded) return;
             if (CmbLoginLang.SelectedItem is ComboBoxItem it && it.Tag is string tag)
             {
-                Elrator.UI.UiAppearanceManager.ApplyLanguage(tag);
+                UiAppearanceManager.ApplyLanguage(tag);
                 RefreshLocalizedText();
             }
         }
 
         private void BtnLoginTheme_Click(object sender, RoutedEventArgs e)
         {
-            Elrator.UI.UiAppearanceManager.ApplyTheme(!Elrator.UI.UiAppearanceManager.IsDarkTheme);
+            UiAppearanceManager.ApplyTheme(!UiAppearanceManager.IsDarkTheme);
             RefreshLocalizedText();
         }
 
@@ -181,7 +182,7 @@ namespace Elrator.Teacher
             var auth = _db.ValidateLoginFull(CmbUser.Text, TxtPass.Password);
             if (!auth.Success || auth.Account is null)
             {
-                TxtErr.Text = Elrator.UI.UiAppearanceManager.T("LoginErr", "");
+                TxtErr.Text = UiAppearanceManager.T("LoginErr", "");
                 TxtPass.Focus();
                 TxtPass.SelectAll();
                 return;
@@ -192,7 +193,7 @@ namespace Elrator.Teacher
             // only when at least one class exists; with no classes, any name is accepted.
             if (!auth.Account.CanManageMasterRoster && classes.Count > 0 && !classes.Any(c => c.Equals(className, StringComparison.OrdinalIgnoreCase)))
             {
-                TxtErr.Text = Elrator.UI.UiAppearanceManager.T("LoginTeacherClassMustExistErr", "");
+                TxtErr.Text = UiAppearanceManager.T("LoginTeacherClassMustExistErr", "");
                 CmbClass.Focus();
                 return;
             }
